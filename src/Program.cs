@@ -3,6 +3,7 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using CardSetup.UI;
+using NLog;
 
 namespace CardSetup
 {
@@ -52,6 +53,13 @@ namespace CardSetup
             ClusterSize = ReadClusterSize(args);
             // Forces a 2047 MB FAT partition, whatever the card size.
             Fat16Volume2Gb = args.Contains("--size2fat16");
+
+            if (IsDebug)
+            {
+                foreach (var rule in LogManager.Configuration.LoggingRules)
+                    rule.EnableLoggingForLevel(LogLevel.Debug);
+                LogManager.ReconfigExistingLoggers();
+            }
 
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);

@@ -16,7 +16,7 @@ namespace CardSetup
         {
             CheckDirectoryExists(destPath);
 
-            var zipFile = ZipFile.Read(data);
+            var zipFile = ZipFile.Read(new MemoryStream(data));
             try
             {
                 zipFile.ExtractProgress += OnExtractProgress;

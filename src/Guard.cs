@@ -1,0 +1,13 @@
+using System;
+
+namespace CardSetup
+{
+    public static class Guard
+    {
+        public static void ArgumentNotNull(object argument, string name)
+        {
+            if (argument == null)
+                throw new ArgumentNullException(name);
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace CardSetup
+{
+    public interface IExifTool
+    {
+        string CameraModel { get; }
+        string FirmwareRevision { get; }
+
+        void Parse(string path);
+    }
+}

@@ -1,0 +1,10 @@
+namespace CardSetup
+{
+    public enum SizeCheckResult
+    {
+        NotEnoughSize,
+        Normal,
+        Large,
+        ExtraLarge
+    }
+}
