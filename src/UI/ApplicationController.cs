@@ -68,13 +68,11 @@ namespace CardSetup.UI
         {
             var text = new StringBuilder();
             text.AppendLine("Drive: " + formatter.DriveInfo.Name);
-            if (!formatter.IsJpegFound)
-                text.AppendLine("Camera: no photo found, choose the camera");
-            else if (!formatter.IsCameraDetected && !formatter.IsCameraOverridden)
-                text.AppendLine("Camera: not detected, choose the camera");
-            else
+            if (formatter.IsCameraDetected || formatter.IsCameraOverridden)
                 text.AppendFormat("Camera: {0}, {1}{2}", formatter.CameraModel, formatter.FirmwareRevision,
                                   formatter.IsCameraOverridden ? " (chosen by hand)" : "").AppendLine();
+            else
+                text.AppendLine(formatter.IsJpegFound ? "Camera: not detected, choose the camera" : "Camera: no photo found, choose the camera");
             text.AppendLine(formatter.IsFirmwareSupported
                                 ? "Firmware supported, bundle " + formatter.BundleName
                                 : "Firmware not supported: the firmware dumper can be written");

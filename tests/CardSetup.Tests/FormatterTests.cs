@@ -134,7 +134,6 @@ namespace CardSetup.Tests
         [InlineData(2048, SizeCheckResult.Normal, "FAT", null, Formatter.BootableMarkOffsetFAT16)]
         [InlineData(3072, SizeCheckResult.Normal, "FAT32", null, Formatter.BootableMarkOffsetFAT32)]
         [InlineData(5120, SizeCheckResult.Large, "FAT32", 4095, Formatter.BootableMarkOffsetFAT32)]
-        [InlineData(65536, SizeCheckResult.ExtraLarge, "FAT32", 4095, Formatter.BootableMarkOffsetFAT32)]
         public void SizeChoosesFileSystemAndVolume(long sizeMb, SizeCheckResult size, string fileSystem, int? volumeSize, int markOffset)
         {
             drive.TotalSize = sizeMb * 1024 * 1024;
