@@ -78,10 +78,7 @@ namespace CardSetup
 
         public string GetPathOnDrive(params string[] path)
         {
-            var parts = new string[path.Length + 1];
-            parts[0] = RootDirectoryPath;
-            path.CopyTo(parts, 1);
-            return Path.Combine(parts);
+            return Path.Combine(RootDirectoryPath, Path.Combine(path));
         }
 
         public byte[] ReadBootSector()
