@@ -415,6 +415,8 @@ namespace CardSetup
             DriveHasExtraFiles = false;
             BundleName = string.Empty;
             VolumeSize = null;
+            FormatFileSystem = "FAT32";
+            FormatClusterSize = "32K";
         }
 
         private string FindJpeg()
@@ -445,6 +447,9 @@ namespace CardSetup
 
         private void AnalizeFirmware()
         {
+            // A camera chosen by hand before leaves no bundle or volume size behind.
+            BundleName = string.Empty;
+            VolumeSize = null;
             IsFirmwareSupported = firmwareManager.IsFirmwareSupported(CameraModel, FirmwareRevision);
 
             if (IsFirmwareSupported)
@@ -454,9 +459,10 @@ namespace CardSetup
 
                 if (Program.Fat16Volume2Gb)
                 {
-                    // 2047 MB fits below the 2 GB limit. The offset is set here as well, since the
-                    // forced FAT choice also maps to the FAT16 offset.
-                    VolumeSize = 2047;
+                    // 2047 MB fits below the 2 GB limit; a card no bigger keeps its volume. The offset
+                    // is set here as well, since the forced FAT choice also maps to the FAT16 offset.
+                    if (driveInfo.TotalSize > 2047 * Mb)
+                        VolumeSize = 2047;
                     PSmodBootableMarkOffset = BootableMarkOffsetFAT16;
                     logger.Info("Firmware doesn't support large volumes. Will create normal one.");
                     
@@ -627,8 +633,9 @@ namespace CardSetup
             IsCameraOverridden = true;
 
             // Re-runs the firmware and file-system choice for the given model, using the size
-            // check from the last analysis.
+            // check from the last analysis, then reads the mark at the offset chosen for it.
             ApplyFirmwareAndDriveInfo();
+            GetIsPSmodBootalbe();
         }
 
         public string GetWarning()

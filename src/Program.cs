@@ -51,7 +51,7 @@ namespace CardSetup
             NoDisconnectFormat = args.Contains("--noX");
             NoFormat = args.Contains("--noFormat");
             ClusterSize = ReadClusterSize(args);
-            // Forces a 2047 MB FAT partition, whatever the card size.
+            // Forces a FAT partition of 2047 MB, or the card's own size when that is smaller.
             Fat16Volume2Gb = args.Contains("--size2fat16");
 
             if (IsDebug)

@@ -155,6 +155,9 @@ namespace CardSetup.Tests
         {
             drive.TotalSize = sizeMb * 1024 * 1024;
             var formatter = drive.Analyse();
+            // A camera chosen before, with a volume of its own on a large card, leaves none behind.
+            var earlier = formatter.Firmwares.First(f => f.BundleName == "A720_100");
+            formatter.OverrideCameraModel(earlier.Model, earlier.Revision);
             var firmware = formatter.Firmwares.First(f => f.BundleName == bundle);
 
             formatter.OverrideCameraModel(firmware.Model, firmware.Revision);
