@@ -29,7 +29,7 @@ namespace CardSetup
         /// One byte past 2 GB, so a card of exactly 2147483648 bytes still counts as below the
         /// FAT32 start and gets "FAT".
         /// </summary>
-        private const long Fat32StartDriveSize = 2L * Gb + 1;       
+        private const long Fat32StartDriveSize = DriveSize2Gb + 1;
 
         // BOOTDISK offsets in boot sector
         public const int BootableMarkOffsetFAT16 = 64;
@@ -506,8 +506,7 @@ namespace CardSetup
             if (!DriveHasExtraFiles)
             {
                 var masks = new[] {"*.crw", "*.avi", "*.raw"};
-                Func<string, bool> predicate = mask => driveInfo.GetFiles(mask, SearchOption.AllDirectories).Length > 0;
-                DriveHasExtraFiles = masks.Any(predicate);
+                DriveHasExtraFiles = masks.Any(mask => driveInfo.GetFiles(mask, SearchOption.AllDirectories).Length > 0);
             }
 
             logger.Info("Drive has extra files: {0}", DriveHasExtraFiles);
