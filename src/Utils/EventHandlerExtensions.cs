@@ -6,21 +6,17 @@ namespace CardSetup.Utils
     {
         public static void FireSafe(this EventHandler eventHandler, object sender, EventArgs e)
         {
-            // Copies the delegate first, so a handler removed on another thread cannot make it
-            // null between the check and the call.
-            EventHandler handler = eventHandler;
-            if (handler != null)
+            if (eventHandler != null)
             {
-                handler(sender, e);
+                eventHandler(sender, e);
             }
         }
 
         public static void FireSafe<T>(this EventHandler<T> eventHandler, object sender, T e) where T : EventArgs
         {
-            EventHandler<T> handler = eventHandler;
-            if (handler != null)
+            if (eventHandler != null)
             {
-                handler(sender, e);
+                eventHandler(sender, e);
             }
         }
     }
